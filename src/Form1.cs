@@ -424,6 +424,11 @@ namespace OSGeo4WInterface
                 throw new DirectoryNotFoundException("RunCmdLineProcessForSynchronousRead: Supplied working directory does not exist");
             }
 
+            // Mono splits Arguments by Unix shell rules; as one single-quoted word the line reaches
+            // CMD.EXE unsplit, as Windows hands it on.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                arguments = "'" + arguments.Replace("'", "'\\''") + "'";
+
             ProcessStartInfo processStartInfo = new ProcessStartInfo(executableName, arguments);
             processStartInfo.UseShellExecute = false;
             processStartInfo.RedirectStandardOutput = bRedirectOut;
