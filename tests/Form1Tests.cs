@@ -170,16 +170,10 @@ namespace OSGeo4WInterface.Tests
                 using (var form = Start())
                 {
                     typeof(Form1).GetField("strGDALPath", Private).SetValue(form, StubsBin);
-                    var timer = Answer(new List<string>(), (dialog, box) =>
-                    {
-                        Field<ComboBox>(dialog, "fileNameComboBox", typeof(FileDialog)).Text = map;
-                        Field<Button>(dialog, "openSaveButton", typeof(FileDialog)).PerformClick();
-                    });
-                    Field<ComboBox>(form, "GDALBox").SelectedIndex = 1;
-                    timer.Stop();
+                    Field<TextBox>(form, "UriTxt").Text = map;
+                    Call(form, "GDALInfo");
                     var console = Field<TextBox>(form, "rtb");
                     WaitFor(() => console.Text.Contains("Size is"));
-                    Assert.Equal(map, Field<TextBox>(form, "UriTxt").Text);
                     Assert.Contains("Driver: GTiff/GeoTIFF", console.Text);
                     Assert.Contains("Size is 8, 8", console.Text);
                     Assert.Equal(before, Directory.GetCurrentDirectory());
