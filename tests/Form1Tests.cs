@@ -66,12 +66,29 @@ namespace OSGeo4WInterface.Tests
             return form;
         }
 
-        static string GeoTiff(string folder)
+        // Runs a function of Form1 on a small GeoTIFF made in a new folder whose name has a blank, as if
+        // the map had been picked with the tools in stubs/OSGeo4W/bin; `check` gets the form and the folder.
+        static void OnMap(string function, Action<Form1, string> check)
         {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + " maps");
             Directory.CreateDirectory(folder);
             string map = Path.Combine(folder, "map.tif");
             Process.Start("gdal_create", "-of GTiff -outsize 8 8 -bands 1 -a_srs EPSG:3857 -a_ullr 0 80 80 0 \"" + map + "\"").WaitForExit();
-            return map;
+            try
+            {
+                using (var form = Start())
+                {
+                    typeof(Form1).GetField("strGDALPath", Private).SetValue(form, StubsBin);
+                    Field<TextBox>(form, "UriTxt").Text = map;
+                    Call(form, function);
+                    check(form, folder);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
@@ -162,51 +179,25 @@ namespace OSGeo4WInterface.Tests
         [Fact]
         public void GdalinfoReportsOnThePickedMap()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + " info");
-            string map = GeoTiff(folder);
             string before = Directory.GetCurrentDirectory();
-            try
+            OnMap("GDALInfo", (form, folder) =>
             {
-                using (var form = Start())
-                {
-                    typeof(Form1).GetField("strGDALPath", Private).SetValue(form, StubsBin);
-                    Field<TextBox>(form, "UriTxt").Text = map;
-                    Call(form, "GDALInfo");
-                    var console = Field<TextBox>(form, "rtb");
-                    WaitFor(() => console.Text.Contains("Size is"));
-                    Assert.Contains("Driver: GTiff/GeoTIFF", console.Text);
-                    Assert.Contains("Size is 8, 8", console.Text);
-                    Assert.Equal(before, Directory.GetCurrentDirectory());
-                    form.Close();
-                }
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+                var console = Field<TextBox>(form, "rtb");
+                WaitFor(() => console.Text.Contains("Size is"));
+                Assert.Contains("Driver: GTiff/GeoTIFF", console.Text);
+                Assert.Contains("Size is 8, 8", console.Text);
+                Assert.Equal(before, Directory.GetCurrentDirectory());
+            });
         }
 
         [Fact]
         public void Gdal2TilesWritesTheSuperoverlayBesideTheMap()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + " tiles");
-            string map = GeoTiff(folder);
-            try
+            OnMap("GDAL2Tiles", (form, folder) =>
             {
-                using (var form = Start())
-                {
-                    typeof(Form1).GetField("strGDALPath", Private).SetValue(form, StubsBin);
-                    Field<TextBox>(form, "UriTxt").Text = map;
-                    Call(form, "GDAL2Tiles");
-                    Field<Process>(form, "runningProcess").WaitForExit();
-                    Assert.True(File.Exists(Path.Combine(folder, "map", "doc.kml")));
-                    form.Close();
-                }
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+                Field<Process>(form, "runningProcess").WaitForExit();
+                Assert.True(File.Exists(Path.Combine(folder, "map", "doc.kml")));
+            });
         }
 
         const string Wer = @"SOFTWARE\Microsoft\Windows\Windows Error Reporting";
