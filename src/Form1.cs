@@ -409,8 +409,6 @@ namespace OSGeo4WInterface
 
         private Process RunCmdLineProcess(string executableName, string arguments, string workingDirectory, bool bRedirectOut = true, bool bRedirectErr = true)
         {
-            System.IO.Directory.GetCurrentDirectory();
-
             executableName = executableName == null ? String.Empty : executableName.Trim();
             if (executableName.Length <= 0)
             {
